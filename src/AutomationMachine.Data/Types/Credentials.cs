@@ -1,0 +1,8 @@
+namespace AutomationMachine.Data.Types
+{
+  public class Credentials
+  {
+    public string UserName { get; set; }
+    public string Password { get; set; }
+  }
+}

@@ -1,0 +1,9 @@
+namespace AutomationMachine.PowerShellHost.Utilities.Events
+{
+  public enum MessageType
+  {
+    Default,
+    Warning,
+    Error
+  }
+}
