@@ -91,7 +91,10 @@ namespace AM.Actions.Remote
             {
               throw ps.Streams.Error.First().Exception;
             }
-            CommandStatus = NotificationStatus.Succeeded;
+            if (CommandStatus == NotificationStatus.InProgress)
+            {
+              CommandStatus = NotificationStatus.Succeeded;
+            }
           }
           finally
           {
