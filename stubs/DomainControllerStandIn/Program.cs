@@ -1,5 +1,7 @@
 //Stands in for the Active Directory domain controller, which these machines do not have: it listens on a
-//loopback port and answers LDAP v3 simple bind and unbind requests (RFC 4511) for the accounts it is given.
+//loopback port for LDAP over TLS (LDAPS) and answers LDAP v3 simple bind and unbind requests (RFC 4511) for the
+//accounts it is given. Its certificate, made on start for localhost and this machine's name, is written to
+//CertificatePath for clients to trust (LDAPTLS_CACERT).
 //Usage: DomainControllerStandIn <port> DOMAIN\user=password [DOMAIN\user=password ...]
 using System;
 using System.Collections.Generic;
@@ -7,7 +9,11 @@ using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,8 +32,17 @@ namespace DomainControllerStandIn
     private static readonly Asn1Tag BindResponse = new Asn1Tag(TagClass.Application, 1, true);
     private static readonly Asn1Tag SimpleAuthentication = new Asn1Tag(TagClass.ContextSpecific, 0);
 
+    public static readonly string CertificatePath = Path.Combine(AppContext.BaseDirectory, "DomainControllerStandIn.pem");
+    private static readonly X509Certificate2 Certificate;
+
     private readonly Dictionary<string, string> _accounts;
     private readonly TcpListener _listener;
+
+    static LdapBindServer()
+    {
+      //made once, before the first server starts: the client's TLS library reads the certificates it trusts only once
+      Certificate = CreateCertificate();
+    }
 
     public LdapBindServer(int port, IDictionary<string, string> accounts)
     {
@@ -42,7 +57,8 @@ namespace DomainControllerStandIn
       var accounts = args.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
       using (new LdapBindServer(int.Parse(args[0]), accounts))
       {
-        Console.WriteLine($"Domain controller stand-in listening on 127.0.0.1:{args[0]} for {string.Join(", ", accounts.Keys)}");
+        Console.WriteLine($"Domain controller stand-in listening on 127.0.0.1:{args[0]} for {string.Join(", ", accounts.Keys)}, " +
+          $"certificate in {CertificatePath}");
         Thread.Sleep(Timeout.Infinite);
       }
     }
@@ -67,10 +83,11 @@ namespace DomainControllerStandIn
     private async Task ServeAsync(TcpClient client)
     {
       using (client)
-      using (var stream = client.GetStream())
+      using (var stream = new SslStream(client.GetStream()))
       {
         try
         {
+          await stream.AuthenticateAsServerAsync(Certificate);
           while (true)
           {
             var message = new AsnReader(await ReadMessageAsync(stream), AsnEncodingRules.BER).ReadSequence();
@@ -90,9 +107,9 @@ namespace DomainControllerStandIn
               valid ? string.Empty : $"Invalid credentials for {name}"));
           }
         }
-        catch (Exception e) when (e is IOException || e is AsnContentException)
+        catch (Exception e) when (e is IOException || e is AsnContentException || e is AuthenticationException)
         {
-          //the client went away or sent what is not LDAP: close
+          //the client went away, failed the TLS handshake or sent what is not LDAP: close
         }
       }
     }
@@ -125,6 +142,18 @@ namespace DomainControllerStandIn
         }
       }
       return writer.Encode();
+    }
+
+    private static X509Certificate2 CreateCertificate()
+    {
+      var request = new CertificateRequest("CN=localhost", ECDsa.Create(), HashAlgorithmName.SHA256);
+      var names = new SubjectAlternativeNameBuilder();
+      names.AddDnsName("localhost");
+      names.AddDnsName(Dns.GetHostEntry(Dns.GetHostName()).HostName); //OpenLDAP checks this name for localhost
+      request.CertificateExtensions.Add(names.Build());
+      var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+      File.WriteAllText(CertificatePath, certificate.ExportCertificatePem());
+      return certificate;
     }
 
     public void Dispose()
